@@ -29,6 +29,12 @@ namespace HiveAuthenticator.Win.Services
     /// <summary>A non-success response from the team API.</summary>
     public sealed class TeamApiException : Exception
     {
+        public TeamApiException(int statusCode)
+            : base("The team API returned HTTP " + statusCode + ".")
+        {
+            StatusCode = statusCode;
+        }
+
         public int StatusCode { get; }
     }
 
