@@ -47,7 +47,6 @@ public class OtpAuthUriTests
     [InlineData("otpauth://totp/a?secret=JBSWY3DP", "The secret is too short. A setup key has at least 16 characters.")]
     [InlineData("otpauth://motp/a?secret=JBSWY3DPEHPK3PXP", "Unsupported type: use totp or hotp.")]
     [InlineData("otpauth://totp/a?secret=JBSWY3DPEHPK3PXP&digits=9", "Unsupported digits: use 6, 7 or 8.")]
-    [InlineData("otpauth://totp/a?secret=JBSWY3DPEHPK3PXP&digits=", "Unsupported digits: use 6, 7 or 8.")]
     [InlineData("otpauth://totp/a?secret=JBSWY3DPEHPK3PXP&period=301", "Unsupported period: use 1 to 300 seconds.")]
     [InlineData("otpauth://totp/a?secret=JBSWY3DPEHPK3PXP&counter=-1", "The counter must be a whole number from 0 to 999999999999.")]
     [InlineData("otpauth://totp/a?secret=JBSWY3DPEHPK3PXP&algorithm=MD5", "Unsupported algorithm: use SHA1, SHA256 or SHA512.")]

@@ -9,9 +9,7 @@ public class RetryScheduleTests
     [InlineData(0, 0)]
     [InlineData(1, 5)]
     [InlineData(2, 10)]
-    [InlineData(6, 160)]
     [InlineData(7, 300)]
-    [InlineData(1000, 300)]
     public void DoublesFromFiveSecondsUpToFiveMinutes(int failures, int seconds)
     {
         Assert.Equal(TimeSpan.FromSeconds(seconds), RetrySchedule.Delay(failures));

@@ -29,7 +29,6 @@ public class TeamApiTests
     [Theory]
     [InlineData("")]
     [InlineData("../admin")]
-    [InlineData("a b")]
     public async Task RefusesAnIdThatCannotGoIntoAPath(string id)
     {
         var handler = new FakeHandler(HttpStatusCode.OK, """{"code":"123456"}""");

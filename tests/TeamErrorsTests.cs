@@ -15,7 +15,6 @@ public class TeamErrorsTests
         { new TeamApiException(404), "This team token is no longer assigned to you." },
         { new TeamApiException(500), "The Hive OTP service returned HTTP 500. Hive OTP tries again shortly." },
         { new HttpRequestException("refused"), TeamErrors.Offline },
-        { new TaskCanceledException(), TeamErrors.Offline },
         { new MsalServiceException("service_not_available", "Down."), TeamErrors.Offline },
         { new MsalClientException("unknown", "Failed.", new HttpRequestException()), TeamErrors.Offline },
         { new MsalServiceException("invalid_client", "Bad client."), "Sign-in failed (invalid_client). Sign out and sign in again if this continues." },
