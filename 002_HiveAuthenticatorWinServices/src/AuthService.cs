@@ -216,17 +216,21 @@ namespace HiveAuthenticator.Win.Services
             {
                 // Giving up is right only when the session itself is gone. Any other failure
                 // propagates and leaves the sign-in where it was.
-                bool stillCurrent;
+                Task? signOut = null;
                 lock (_gate)
                 {
                     // Without this check, an old renewal failing after a fresh sign-in would throw
-                    // away the new session.
-                    stillCurrent = generation == _generation;
+                    // away the new session. SignOutAsync clears the session under this same lock
+                    // (it is reentrant), so no sign-in can land between the check and the clear.
+                    if (generation == _generation)
+                    {
+                        signOut = SignOutAsync();
+                    }
                 }
 
-                if (stillCurrent)
+                if (signOut is not null)
                 {
-                    await SignOutAsync();
+                    await signOut;
                 }
 
                 throw new SignInRequiredException();
