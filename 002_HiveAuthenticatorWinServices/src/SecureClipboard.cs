@@ -9,14 +9,14 @@ namespace HiveAuthenticator.Win.Services
     public sealed class SecureClipboard
     {
         /// <summary>Formats that keep the copied code out of clipboard monitors, history and the cloud clipboard.</summary>
-        public static readonly System.Collections.Generic.IReadOnlyList<System.Collections.Generic.KeyValuePair<string, byte[]>>
+        public static readonly IReadOnlyList<KeyValuePair<string, byte[]>>
             PrivacyFormats = new[]
             {
-                new System.Collections.Generic.KeyValuePair<string, byte[]>(
+                new KeyValuePair<string, byte[]>(
                     "ExcludeClipboardContentFromMonitorProcessing", new byte[4]),
-                new System.Collections.Generic.KeyValuePair<string, byte[]>(
+                new KeyValuePair<string, byte[]>(
                     "CanIncludeInClipboardHistory", BitConverter.GetBytes(0)),
-                new System.Collections.Generic.KeyValuePair<string, byte[]>(
+                new KeyValuePair<string, byte[]>(
                     "CanUploadToCloudClipboard", BitConverter.GetBytes(0)),
             };
 
