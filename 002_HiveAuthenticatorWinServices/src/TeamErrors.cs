@@ -31,8 +31,8 @@ namespace HiveAuthenticator.Win.Services
         /// </summary>
         public static string Message(Exception ex) => ex switch
         {
-            SignInRequiredException SignInRequired => SignInRequired.Message,
-            SignInCancelledException SignInCancelled => SignInCancelled.Message,
+            SignInRequiredException signInRequired => signInRequired.Message,
+            SignInCancelledException signInCancelled => signInCancelled.Message,
             TeamApiException { StatusCode: 401 } =>
                 "The Hive OTP service did not accept the sign-in. Sign out and sign in again.",
             TeamApiException { StatusCode: 403 } =>
